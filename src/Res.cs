@@ -7,7 +7,7 @@ namespace XmlAgrZones;
 /// <summary>Изображение PNG из встроенных ресурсов сборки.</summary>
 public static class Res
 {
-    public static BitmapSource Png(string name, int size)
+    public static BitmapSource Png(string name, int size = 0)
     {
         // Resources are looked up under the namespace prefix, so name must include any folder part
         // and extension.

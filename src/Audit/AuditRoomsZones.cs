@@ -4,14 +4,11 @@ using System.Linq;
 
 namespace XmlAgrZones.Audit
 {
-    // === РОЛИ СХЕМ ===
-    public enum SchemeKind { Ignore, ЗоныСпп, Помещения, ПлощадьКвартир }
-
     // === ОТРИСОВКА КАРТЫ (WPF Geometry) ===
     public class PItem
     {
         /// <summary>
-        /// Drawing role; the Fill, Boundary and Line values are listed in PRole below.
+        /// Drawing role: what the item is to the issue, one of PRole in AuditCore.2.cs.
         /// </summary>
         public PRole Role;
         public List<double[]> Rings;
@@ -57,6 +54,4 @@ namespace XmlAgrZones.Audit
         public bool Dashed;
         public string Text = "";
     }
-
-    public enum PRole { Fill, Boundary, Line }
 }

@@ -19,8 +19,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using XmlAgrZones.Core;
-using XmlAgrZones.Dialogs;
 
 namespace XmlAgrZones.Audit
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
-using XmlAgrZones.Xml;
 
 namespace XmlAgrZones.Audit
 {
