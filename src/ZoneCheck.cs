@@ -38,7 +38,7 @@ public static class ZoneCheck
 
     sealed class WallG { public long Id; public double Tol; public List<double[]> Ring; public double[] Box; }
     sealed class Loop { public List<double[]> V = new(); public List<long> Ids = new(); public List<double> Tols = new(); public double[] S; public double Len; }
-    sealed class Hit { public string Kind, Text; public double D; public double[] Pt; public HashSet<long> Ids = new(); public List<double[]> Pts = new(); }
+    sealed class Hit { public string Kind, Text; public double D; public double[] Pt; public HashSet<long> Ids = new(); public List<double[]> Pts = new(); public HashSet<(int, int)> Edges = new(); }
 
     static string F(double v) => v.ToString("0.#", CultureInfo.InvariantCulture).Replace('.', ',');
 
@@ -226,6 +226,7 @@ public static class ZoneCheck
                 loop.Len = loop.S[n - 1] + Dist(loop.V[n - 1], loop.V[0]);
                 loops.Add(loop);
             }
+            var sharp = new List<double[]>();
             foreach (var lp in loops)
             {
                 int n = lp.V.Count;
@@ -235,12 +236,15 @@ public static class ZoneCheck
                     double ux = p[0] - c[0], uy = p[1] - c[1], vx = q[0] - c[0], vy = q[1] - c[1];
                     double deg = Math.Atan2(Math.Abs(ux * vy - uy * vx), ux * vx + uy * vy) * 180 / Math.PI;
                     if (deg < s.AngleDeg)
+                    {
+                        sharp.Add(c);
                         Add(Sharp, "Угол контура " + F(deg) + "° — меньше " + F(s.AngleDeg) + "°", deg, c, new[] { lp.Ids[k], lp.Ids[(k + 1) % n] });
+                    }
                 }
             }
             // Parts closer than ShortMm: touching within the joint tolerance, else narrow. Parts of
             // one loop are neighbours when the way round between them is within reach of a vertex
-            // whose angle is still allowed.
+            // whose angle is still allowed; the sides of a sharp angle are that angle's problem.
             double reach = Math.Max(s.ShortMm, J0) / Math.Sin(Math.Min(Math.Max(s.AngleDeg, 1e-3), 180) * Math.PI / 360);
             var hits = new List<Hit>();
             for (int ai = 0; ai < loops.Count; ai++)
@@ -265,9 +269,13 @@ public static class ZoneCheck
                             int ti = (i + 1) % A.V.Count, tj = (j + 1) % B.V.Count;
                             bool touch = d <= J0 + A.Tols[ti] + B.Tols[tj];
                             var pt = new[] { (p[0] + q[0]) / 2, (p[1] + q[1]) / 2 };
-                            var h = hits.FirstOrDefault(x => x.Pts.Any(y => Dist(y, pt) <= reach));
+                            if (sharp.Any(v => Dist(v, pt) <= reach)) continue;
+                            // One place is one problem: hits join a cluster that is within reach or
+                            // runs along the same or the next edge.
+                            var h = hits.FirstOrDefault(x => x.Pts.Any(y => Dist(y, pt) <= reach) ||
+                                x.Edges.Any(e => (e.Item1 == ai && Math.Abs(e.Item2 - i) <= 1) || (e.Item1 == bi && Math.Abs(e.Item2 - j) <= 1)));
                             if (h == null) hits.Add(h = new Hit { D = double.MaxValue });
-                            h.Pts.Add(pt); h.Ids.Add(A.Ids[ti]); h.Ids.Add(B.Ids[tj]);
+                            h.Pts.Add(pt); h.Ids.Add(A.Ids[ti]); h.Ids.Add(B.Ids[tj]); h.Edges.Add((ai, i)); h.Edges.Add((bi, j));
                             if (d < h.D)
                             {
                                 h.D = d; h.Pt = pt; h.Kind = touch ? Touch : Narrow;
