@@ -159,20 +159,22 @@ namespace XmlAgrZones.Audit
                 switch (status)
                 {
                     case ElementOnPhaseStatus.Demolished:
-                    case ElementOnPhaseStatus.Temporary: return true;
+                    case ElementOnPhaseStatus.Temporary:
+                    case ElementOnPhaseStatus.Past:
+                    case ElementOnPhaseStatus.Future: return true;
                 }
-                // A wall with status None on the phase is treated as absent, like demolished or
-                // temporary ones.
-                return status == ElementOnPhaseStatus.None;
+                // Demolished, temporary, past and future walls are absent on the phase; New,
+                // Existing and None (no phase) walls stay in.
+                return false;
             }
             catch (Exception) { }
             // The creation-phase fallback runs only when GetPhaseStatus throws, and it returns
-            // true when the wall was created at or before the chosen phase.
+            // true when the wall was created after the chosen phase (not yet built on it).
             try
             {
                 Parameter ph = w.get_Parameter(BuiltInParameter.PHASE_CREATED);
                 long wp = ph != null ? Rvt.Id(ph.AsElementId()) : -1;
-                if (wp > 0 && order.TryGetValue(wp, out int o1) && order.TryGetValue(Rvt.Id(phase.Id), out int o2) && o1 <= o2)
+                if (wp > 0 && order.TryGetValue(wp, out int o1) && order.TryGetValue(Rvt.Id(phase.Id), out int o2) && o1 > o2)
                     return true;
             }
             catch (Exception) { }

@@ -1327,9 +1327,9 @@ namespace XmlAgrZones.Audit
                     if (iss != null)
                     {
                         iss.Value = ratio;
-                        // The limit shows whichever bound was crossed. A ratio under 1 is reported
-                        // against the minimum, otherwise against the maximum.
-                        iss.Limit = ratio < 1 ? cfg.SppTotalMin : cfg.SppTotalMax;
+                        // The limit shows the bound whose branch raised the issue: the minimum for
+                        // the error, the maximum for the warning.
+                        iss.Limit = iss.Severity == Sev.Error ? cfg.SppTotalMin : cfg.SppTotalMax;
                     }
                 }
                 else
