@@ -113,9 +113,9 @@ public static class ZoneCheck
                 var E = end == 0 ? L.Pts[0] : L.Pts[L.Pts.Count - 1];
                 bool joined = false;
                 for (int j = 0; j < lines.Count && !joined; j++)
-                    if (j != i && DistPoly(E, lines[j].Pts, out _) <= J0 + L.Tol + lines[j].Tol) { joined = true; metLines.Add(j); }
+                    if (j != i && DistPoly(E, lines[j].Pts) <= J0 + L.Tol + lines[j].Tol) { joined = true; metLines.Add(j); }
                 foreach (var w in walls)
-                    if (!joined && (InRing(E, w.Ring) || DistRing(E, w.Ring, out _) <= J0 + L.Tol + w.Tol)) joined = true;
+                    if (!joined && (InRing(E, w.Ring) || DistPoly(E, w.Ring, true) <= J0 + L.Tol + w.Tol)) joined = true;
                 if (joined) continue;
                 // The end is free: a tail past the nearest meeting, then the nearest line, then the
                 // nearest wall face.
@@ -132,7 +132,7 @@ public static class ZoneCheck
                 for (int j = 0; j < lines.Count; j++)
                 {
                     if (j == i || metLines.Contains(j)) continue;
-                    double d = DistPoly(E, lines[j].Pts, out _);
+                    double d = DistPoly(E, lines[j].Pts);
                     if (d < best) { best = d; near = lines[j]; }
                 }
                 if (near != null && best <= s.CloseMm)
@@ -144,7 +144,7 @@ public static class ZoneCheck
                 foreach (var w in walls)
                 {
                     if (metWalls.Contains(w)) continue;
-                    double d = DistRing(E, w.Ring, out _);
+                    double d = DistPoly(E, w.Ring, true);
                     if (d < best) { best = d; wn = w; }
                 }
                 if (wn != null && best <= s.GapMm)
@@ -339,25 +339,12 @@ public static class ZoneCheck
         return Dist(p, c);
     }
 
-    static double DistPoly(double[] p, List<double[]> poly, out double[] c)
+    /// <summary>Distance from a point to a polyline, or to a ring when closed.</summary>
+    static double DistPoly(double[] p, List<double[]> pts, bool closed = false)
     {
-        double best = double.MaxValue; c = p;
-        for (int i = 0; i + 1 < poly.Count; i++)
-        {
-            double d = DistSeg(p, poly[i], poly[i + 1], out double[] h, out _);
-            if (d < best) { best = d; c = h; }
-        }
-        return best;
-    }
-
-    static double DistRing(double[] p, List<double[]> ring, out double[] c)
-    {
-        double best = double.MaxValue; c = p;
-        for (int i = 0; i < ring.Count; i++)
-        {
-            double d = DistSeg(p, ring[i], ring[(i + 1) % ring.Count], out double[] h, out _);
-            if (d < best) { best = d; c = h; }
-        }
+        double best = double.MaxValue;
+        for (int i = 0; i + (closed ? 0 : 1) < pts.Count; i++)
+            best = Math.Min(best, DistSeg(p, pts[i], pts[(i + 1) % pts.Count], out _, out _));
         return best;
     }
 
@@ -415,7 +402,7 @@ public static class ZoneCheck
         {
             double tm = (ts[i] + ts[i + 1]) / 2;
             var m = new[] { a[0] + (b[0] - a[0]) * tm, a[1] + (b[1] - a[1]) * tm };
-            if (InRing(m, ring) && DistRing(m, ring, out _) > j) sum += (ts[i + 1] - ts[i]) * l;
+            if (InRing(m, ring) && DistPoly(m, ring, true) > j) sum += (ts[i + 1] - ts[i]) * l;
         }
         return sum;
     }
