@@ -1,6 +1,8 @@
 // Пример: делает то, что делает Revit, и не более. Строит небольшую модель в заглушке Revit API (stubs/RevitAPI),
 // вызывает App.OnStartup, создаёт команду каждой кнопки ленты по имени класса и вызывает Execute, затем крутит
-// диспетчер WPF, пока окна не закрыты. Нужна Windows (WPF); на Linux пример только собирается.
+// диспетчер WPF, пока окна не закрыты. С аргументом preview вместо этого открывает оба окна на PreviewHost и
+// AuditPreviewHost по данным той же модели и после закрытия печатает их журналы. Нужна Windows (WPF); на Linux пример
+// только собирается.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -31,7 +33,7 @@ static class Program
     }
 
     [STAThread]
-    static void Main()
+    static void Main(string[] args)
     {
         var doc = new Document { Title = "Пример" };
         var phase = doc.Add(new Phase { Name = "Новая конструкция" });
@@ -64,6 +66,19 @@ static class Program
         // Revit вызывает внешние события в своём цикле сообщений: здесь это диспетчер WPF.
         var app = new Application { ShutdownMode = ShutdownMode.OnLastWindowClose };
         SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
+        if (args.Length > 0 && args[0] == "preview")
+        {
+            // Предпросмотр без Revit: окна получают заранее собранные данные, переходы пишутся в журналы хостов.
+            var zones = new XmlAgrZones.PreviewHost { Plans = XmlAgrZones.ZoneCollect.Collect(doc, XmlAgrZones.ZoneCollect.Scopes(doc), floor) };
+            var audit = new XmlAgrZones.Audit.AuditPreviewHost();
+            audit.Input = XmlAgrZones.Audit.AuditCollect.Collect(doc, XmlAgrZones.Config.Load().AuditCfg, out audit.Notes, null, floor);
+            new XmlAgrZones.ZonesWindow(zones, XmlAgrZones.ZoneCollect.Scopes(doc), IntPtr.Zero).Show();
+            new XmlAgrZones.Audit.AuditWindow(audit, IntPtr.Zero).Show();
+            app.Run();
+            Console.WriteLine(string.Join(Environment.NewLine, zones.Log));
+            Console.WriteLine(string.Join(Environment.NewLine, audit.Log));
+            return;
+        }
         var ribbon = new UIControlledApplication();
         new XmlAgrZones.App().OnStartup(ribbon);
         foreach (RibbonPanel panel in ribbon.GetRibbonPanels(XmlAgrZones.App.Tab))
