@@ -54,7 +54,7 @@ public class ZonesWindow
         statZones = F<TextBlock>("statZones"); statRooms = F<TextBlock>("statRooms"); statusLbl = F<TextBlock>("statusLbl");
         progress = F<ProgressBar>("progress");
         tree = F<TreeView>("tree");
-        Place0();
+        Audit.AuditWindow.Place0(W, cfg.Win, 400, 300, W.Width, W.Height);
         try { W.Icon = Res.Png("icon.png", 32); } catch (Exception) { }
 
         tbShort.Text = Fmt(cfg.ShortMm); tbGap.Text = Fmt(cfg.GapMm);
@@ -243,31 +243,6 @@ public class ZonesWindow
         double m = Math.Max(Math.Max(x1 - x0, y1 - y0) * 0.12, 500);
         x0 -= m; y0 -= m; x1 += m; y1 += m;
         return true;
-    }
-
-    void Place0()
-    {
-        try
-        {
-            Rect wa = SystemParameters.WorkArea;
-            W.WindowStartupLocation = WindowStartupLocation.Manual;
-            double[] w = cfg.Win;
-            // Saved bounds are used only when their corner lies on the current work area.
-            if (w != null && w[2] >= 400 && w[3] >= 300 && w[0] >= wa.Left - 20 && w[1] >= wa.Top - 20 &&
-                w[0] + 100 <= wa.Right && w[1] + 100 <= wa.Bottom)
-            {
-                W.Width = Math.Min(w[2], wa.Width); W.Height = Math.Min(w[3], wa.Height);
-                W.Left = Math.Max(wa.Left, Math.Min(w[0], wa.Right - W.Width));
-                W.Top = Math.Max(wa.Top, Math.Min(w[1], wa.Bottom - W.Height));
-            }
-            else
-            {
-                W.Width = Math.Min(W.Width, wa.Width - 40); W.Height = Math.Min(W.Height, wa.Height - 40);
-                W.Left = wa.Right - W.Width - 24; W.Top = wa.Bottom - W.Height - 56;
-            }
-            W.MinWidth = Math.Min(W.MinWidth, W.Width); W.MinHeight = Math.Min(W.MinHeight, W.Height);
-        }
-        catch (Exception) { }
     }
 
     void OnClosed()

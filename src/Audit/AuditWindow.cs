@@ -137,7 +137,7 @@ namespace XmlAgrZones.Audit
             viewBlock = F<DockPanel>("viewBlock"); cardBlock = F<ScrollViewer>("cardBlock"); cardPanel = F<StackPanel>("cardPanel");
             prevCaption = F<TextBlock>("prevCaption"); prevLegend = F<WrapPanel>("prevLegend");
             chkPrev = F<CheckBox>("chkPrev");
-            Place0();
+            Place0(W, cfg.AuditWin, 760, 500, 1180, 800);
             // иконка окна и логотип
             try { F<Image>("logoImg").Source = Res.Png("areaaudit.png"); } catch (Exception) { }
             try { W.Icon = Res.Png("areaaudit.png", 32); } catch (Exception) { }
@@ -425,17 +425,17 @@ namespace XmlAgrZones.Audit
             host.Closed();
         }
 
-        void Place0()
+        /// <summary>Places W from the saved bounds w, or at the bottom right with the default size; the zones window uses it too.</summary>
+        internal static void Place0(Window W, double[] w, double minWidth, double minHeight, double defWidth, double defHeight)
         {
             try
             {
                 Rect wa = SystemParameters.WorkArea;
                 W.WindowStartupLocation = WindowStartupLocation.Manual;
-                double[] w = cfg.AuditWin;
                 // Saved bounds are used only when the window is large enough and its corner lies
                 // on the current work area, allowing a 20 px overlap and keeping at least 100 px
                 // visible; otherwise it opens at the bottom right.
-                if (w != null && w[2] >= 760 && w[3] >= 500 && w[0] >= wa.Left - 20 && w[1] >= wa.Top - 20 &&
+                if (w != null && w[2] >= minWidth && w[3] >= minHeight && w[0] >= wa.Left - 20 && w[1] >= wa.Top - 20 &&
                     w[0] + 100 <= wa.Right && w[1] + 100 <= wa.Bottom)
                 {
                     W.Width = Math.Min(w[2], wa.Width); W.Height = Math.Min(w[3], wa.Height);
@@ -444,7 +444,7 @@ namespace XmlAgrZones.Audit
                 }
                 else
                 {
-                    W.Width = Math.Min(1180, wa.Width - 40); W.Height = Math.Min(800, wa.Height - 40);
+                    W.Width = Math.Min(defWidth, wa.Width - 40); W.Height = Math.Min(defHeight, wa.Height - 40);
                     W.Left = wa.Right - W.Width - 24; W.Top = wa.Bottom - W.Height - 56;
                 }
                 // Lowers the minimums from the XAML when a small screen forces a smaller window,
