@@ -751,7 +751,7 @@ namespace XmlAgrZones.Audit
             }
             void box(List<Ring> ls)
             {
-                foreach (Ring r in ls)
+                foreach (Ring r in ls ?? new List<Ring>())
                     for (int k = 0; k + 1 < r.Xy.Length; k += 2) e(r.Xy[k], r.Xy[k + 1]);
             }
             if (it.HasPoint)

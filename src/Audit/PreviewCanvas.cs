@@ -71,8 +71,9 @@ namespace XmlAgrZones.Audit
             // Spans are clamped to 1 mm so a zero-width or single-point box does not divide by
             // zero.
             double spanX = System.Math.Max(x1 - x0, 1), spanY = System.Math.Max(y1 - y0, 1);
-            // The lower bound keeps the scale positive so later divisions by scale stay finite.
-            scale = System.Math.Max(1e-5, System.Math.Min(w / spanX, h / spanY) * 0.96);
+            // The lower bound keeps the scale positive so later divisions by scale stay finite;
+            // the upper one is ZoomBy's 5 px per mm, so a wheel notch never jumps far out.
+            scale = System.Math.Max(1e-5, System.Math.Min(5.0, System.Math.Min(w / spanX, h / spanY) * 0.96));
         }
 
         public void FitFocus()
@@ -155,6 +156,12 @@ namespace XmlAgrZones.Audit
         protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
         {
             if (drag) { drag = false; ReleaseMouseCapture(); }
+        }
+
+        // Capture lost mid-drag (e.g. the window is deactivated) ends the drag too.
+        protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e); drag = false;
         }
 
         /// <summary>Scale indicator text: "1:N" with a round N, reasonable to the zoom level.</summary>

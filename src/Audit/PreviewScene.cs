@@ -245,7 +245,7 @@ namespace XmlAgrZones.Audit
             {
                 // The frame box follows the frame zones, or the level rooms when there are none.
                 // The 3 % margin is at least 300, so a 20000-wide box gets 600 added on each side.
-                var envs = frameZones.Count > 0 ? frameZones.SelectMany(z => z.Loops) : lvlRooms.SelectMany(r => r.Loops);
+                var envs = frameZones.Count > 0 ? frameZones.SelectMany(z => z.Loops ?? new List<Ring>()) : lvlRooms.SelectMany(r => r.Loops ?? new List<Ring>());
                 var box = new PItem();
                 foreach (var L in envs)
                 {
