@@ -430,7 +430,7 @@ namespace XmlAgrZones.Audit
                             signedSum += sn * t;
                             // The centroid goes to the largest outer∩outer piece, so it lies
                             // inside the overlap rather than inside a hole.
-                            if (ra.Sign > 0 && rb.Sign > 0 && t > best) { best = t; cx = tx; cy = ty; }   // centroid of the largest outer∩outer piece
+                            if (ra.Sign > 0 && rb.Sign > 0 && t > best) { best = t; cx = tx; cy = ty; }
                         }
                     }
                 }
