@@ -8,7 +8,7 @@ namespace XmlAgrZones.Audit
     public class PItem
     {
         /// <summary>
-        /// Drawing role: what the item is to the issue, one of PRole in AuditCore.2.cs.
+        /// Drawing role: what the item is to the issue, one of PRole in IAuditHost.cs.
         /// </summary>
         public PRole Role;
         public List<double[]> Rings;
