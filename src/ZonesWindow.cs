@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;
@@ -54,7 +53,7 @@ public class ZonesWindow
         statZones = F<TextBlock>("statZones"); statRooms = F<TextBlock>("statRooms"); statusLbl = F<TextBlock>("statusLbl");
         progress = F<ProgressBar>("progress");
         tree = F<TreeView>("tree");
-        Audit.AuditWindow.Place0(W, cfg.Win, 400, 300, W.Width, W.Height);
+        Audit.AuditWindow.Place(W, cfg.Win, 400, 300, W.Width, W.Height);
         try { W.Icon = Res.Png("icon.png", 32); } catch (Exception) { }
 
         tbShort.Text = Fmt(cfg.ShortMm); tbGap.Text = Fmt(cfg.GapMm);
@@ -67,12 +66,12 @@ public class ZonesWindow
         SetScopes(scopes);
         Fill();
 
-        ((ButtonBase)F<Button>("btnRun")).Click += (s, e) => Run();
-        ((ButtonBase)F<Button>("btnGo")).Click += (s, e) => Go();
-        ((ButtonBase)chkOnlyBad).Click += (s, e) => Fill();
-        ((Selector)cbFilter).SelectionChanged += (s, e) => { if (ready) Fill(); };
+        F<Button>("btnRun").Click += (s, e) => Run();
+        F<Button>("btnGo").Click += (s, e) => Go();
+        chkOnlyBad.Click += (s, e) => Fill();
+        cbFilter.SelectionChanged += (s, e) => { if (ready) Fill(); };
         tree.SelectedItemChanged += (s, e) => { if (ready && chkAuto.IsChecked == true) Go(); };
-        ((Control)tree).MouseDoubleClick += (s, e) => Go();
+        tree.MouseDoubleClick += (s, e) => Go();
         W.Closed += (s, e) => OnClosed();
         // The owner handle keeps the window above Revit without making it modal.
         if (owner != IntPtr.Zero) new WindowInteropHelper(W).Owner = owner;

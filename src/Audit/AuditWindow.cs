@@ -61,7 +61,7 @@ namespace XmlAgrZones.Audit
         }
         readonly List<NumField> numFields = new List<NumField>();
         readonly Dictionary<string, CheckBox> codeChecks = new Dictionary<string, CheckBox>();
-        void fy(string code, string field, string label, string tip,
+        void AddNumField(string code, string field, string label, string tip,
             double min = 0, double max = 1e9)
         {
             numFields.Add(new NumField
@@ -137,7 +137,7 @@ namespace XmlAgrZones.Audit
             viewBlock = F<DockPanel>("viewBlock"); cardBlock = F<ScrollViewer>("cardBlock"); cardPanel = F<StackPanel>("cardPanel");
             prevCaption = F<TextBlock>("prevCaption"); prevLegend = F<WrapPanel>("prevLegend");
             chkPrev = F<CheckBox>("chkPrev");
-            Place0(W, cfg.AuditWin, 760, 500, 1180, 800);
+            Place(W, cfg.AuditWin, 760, 500, 1180, 800);
             // иконка окна и логотип
             try { F<Image>("logoImg").Source = Res.Png("areaaudit.png"); } catch (Exception) { }
             try { W.Icon = Res.Png("areaaudit.png", 32); } catch (Exception) { }
@@ -166,34 +166,34 @@ namespace XmlAgrZones.Audit
 
             searchTimer.Tick += (s, e) => { searchTimer.Stop(); Apply(); };
 
-            ((ButtonBase)F<Button>("btnDonate")).Click += (s, e) => Donate();
+            F<Button>("btnDonate").Click += (s, e) => Donate();
             btnRun = F<Button>("btnRun");
-            ((ButtonBase)btnRun).Click += (s, e) => Run();
-            ((ButtonBase)F<Button>("btnThrDefaults")).Click += (s, e) =>
+            btnRun.Click += (s, e) => Run();
+            F<Button>("btnThrDefaults").Click += (s, e) =>
             {
                 LoadSettings(new AuditConfig()); Status("Пороги и проверки возвращены к значениям по умолчанию — нажмите «Проверить».");
             };
-            ((ButtonBase)chkPrev).Click += (s, e) => { ApplyPrevLayout(); UpdatePreview(); };
-            ((ButtonBase)F<Button>("btnPrevFit")).Click += (s, e) => Canvas.FitFocus();
-            ((ButtonBase)F<Button>("btnPrevAll")).Click += (s, e) => Canvas.FitAll();
-            ((ButtonBase)F<Button>("btnPrevPos")).Click += (s, e) => { prevBottom = !prevBottom; ApplyPrevLayout(); };
-            ((ButtonBase)F<Button>("btnGo")).Click += (s, e) => Go();
-            ((ButtonBase)F<Button>("btnSelect")).Click += (s, e) => SelectInModel();
-            ((ButtonBase)F<Button>("btnCsv")).Click += (s, e) => ExportCsvDialog();
-            ((ButtonBase)F<Button>("btnResetFilter")).Click += (s, e) => ResetFilters();
-            ((ButtonBase)tglThr).Click += (s, e) => ApplyThrOpen();
+            chkPrev.Click += (s, e) => { ApplyPrevLayout(); UpdatePreview(); };
+            F<Button>("btnPrevFit").Click += (s, e) => Canvas.FitFocus();
+            F<Button>("btnPrevAll").Click += (s, e) => Canvas.FitAll();
+            F<Button>("btnPrevPos").Click += (s, e) => { prevBottom = !prevBottom; ApplyPrevLayout(); };
+            F<Button>("btnGo").Click += (s, e) => Go();
+            F<Button>("btnSelect").Click += (s, e) => SelectInModel();
+            F<Button>("btnCsv").Click += (s, e) => ExportCsvDialog();
+            F<Button>("btnResetFilter").Click += (s, e) => ResetFilters();
+            tglThr.Click += (s, e) => ApplyThrOpen();
             foreach (CheckBox c in new[] { chkSevE, chkSevW, chkSevI })
-                ((ButtonBase)c).Click += (s, e) => Apply();
+                c.Click += (s, e) => Apply();
             foreach (ComboBox cb in new[] { cbCode, cbLevel, cbScheme })
-                ((Selector)cb).SelectionChanged += (s, e) => { if (!ready || quiet) return; Apply(); };
-            ((TextBoxBase)tbSearch).TextChanged += (s, e) =>
+                cb.SelectionChanged += (s, e) => { if (!ready || quiet) return; Apply(); };
+            tbSearch.TextChanged += (s, e) =>
             {
                 if (!ready) return;
                 // Restarting the timer on every keystroke filters once, 250 ms after typing stops.
                 searchTimer.Stop(); searchTimer.Start();
             };
-            ((Selector)issuesGrid).SelectionChanged += (s, e) => OnSelect();
-            ((Control)issuesGrid).MouseDoubleClick += (s, e) => { if (OverRow(e.OriginalSource as DependencyObject)) Go(); };
+            issuesGrid.SelectionChanged += (s, e) => OnSelect();
+            issuesGrid.MouseDoubleClick += (s, e) => { if (OverRow(e.OriginalSource as DependencyObject)) Go(); };
 
             W.Closed += (s, e) => OnClosed();
             // The owner handle keeps the window above Revit without making it modal.
@@ -282,34 +282,34 @@ namespace XmlAgrZones.Audit
         // ================= интерфейс =================
         void BuildNumFields()
         {
-            fy("Z02", "AreaTolPct", "допуск площади Revit и контура, %", "Расхождение площади зоны и площади по контуру больше этого процента И абсолютного допуска — ошибка");
-            fy("Z02", "AreaTolAbs", "допуск площади Revit и контура, м²", "Абсолютная часть допуска");
-            fy("Z03", "ParamTolAbs", "допуск параметра-копии площади, м²", "Z03 и R03: округление до 0,01 допустимо");
-            fy("Z04", "MinZoneArea", "мин. площадь зоны, м²", "Меньше — предупреждение");
-            fy("Z04", "MaxZoneArea", "макс. площадь зоны, м²", "Больше — предупреждение");
-            fy("Z04", "MinCompact", "мин. компактность 4πA/P²", "Меньше — «щель»");
-            fy("Z05", "SmallHole", "малое отверстие, м²", "Отверстия меньше — сведение: шахта, колонна, проём?");
-            fy("Z05", "BigHole", "крупное отверстие, м²", "С 04.06.2025 вычитаются все проёмы, раньше — только от 36 м²");
-            fy("Z06", "OverlapAbs", "перекрытие зон, м²", "Пересечение зон одной схемы больше — двойной счёт");
-            fy("Z07", "FaceSearchMin", "зона поиска стен, мин. мм", "max(мин., k·толщина стены)");
-            fy("Z07", "FaceSearchK", "зона поиска стен, k", "Множитель толщины стены");
-            fy("Z07", "FaceTolMin", "допуск положения контура, мин. мм", "max(мин., k·толщина стены)");
-            fy("Z07", "FaceTolK", "допуск положения контура, k", "Множитель толщины стены");
-            fy("Z07", "WallBadErrPct", "доля стен «не там» для ошибки, %", "Доля длины наружных стен у контура в чужой позиции");
-            fy("Z07", "WallBadWarnPct", "доля стен «не там» для предупр., %", "Ниже ошибки, но не меньше этого");
-            fy("Z07", "PackGapMm", "зазор в пакете наружных стен, мм", "Параллельные стены с таким зазором считаются одной");
-            fy("Z09", "UndergroundElevMm", "подземный уровень: отметка ниже, мм", "От нуля проекта; флаг «Подземный этаж» приоритетнее", -1e6, 1e9);
-            fy("Z10", "OutlierPct", "выброс площади по уровням, %", "Отличие от медианы по уровням корпуса и схемы");
-            fy("R02", "OutTol", "допуск выхода помещения за зону, мм", "Вершины дальше этого от зоны — помещение вне зоны");
-            fy("R04", "MinRoomHeight", "мин. высота помещения, мм", "ROOM_HEIGHT (неограниченная высота); в свету не определяется");
-            fy("R06", "MinRoomArea", "мин. площадь помещения, м²", "Меньше — предупреждение");
-            fy("R06", "MaxRoomArea", "макс. площадь помещения, м²", "Больше — предупреждение");
-            fy("X01", "ExtraTol", "допуск сравнения схем, доля", "0,02 = 2 %");
-            fy("X01", "SppTotalMin", "СПП / общая: не меньше", "Меньше — ошибка: контуры перепутаны");
-            fy("X01", "SppTotalMax", "СПП / общая: не больше", "Больше — предупреждение");
-            fy("X02", "RoomsShareMin", "доля помещений в зоне, не меньше", "Меньше — часть помещений не создана или зона велика");
-            fy("X02", "RoomsShareMax", "доля помещений в зоне, не больше", "Больше — зона меньше суммы помещений");
-            fy("S01", "FlatTol", "допуск площади квартиры, м²", "Параметр квартиры и Σ помещений");
+            AddNumField("Z02", "AreaTolPct", "допуск площади Revit и контура, %", "Расхождение площади зоны и площади по контуру больше этого процента И абсолютного допуска — ошибка");
+            AddNumField("Z02", "AreaTolAbs", "допуск площади Revit и контура, м²", "Абсолютная часть допуска");
+            AddNumField("Z03", "ParamTolAbs", "допуск параметра-копии площади, м²", "Z03 и R03: округление до 0,01 допустимо");
+            AddNumField("Z04", "MinZoneArea", "мин. площадь зоны, м²", "Меньше — предупреждение");
+            AddNumField("Z04", "MaxZoneArea", "макс. площадь зоны, м²", "Больше — предупреждение");
+            AddNumField("Z04", "MinCompact", "мин. компактность 4πA/P²", "Меньше — «щель»");
+            AddNumField("Z05", "SmallHole", "малое отверстие, м²", "Отверстия меньше — сведение: шахта, колонна, проём?");
+            AddNumField("Z05", "BigHole", "крупное отверстие, м²", "С 04.06.2025 вычитаются все проёмы, раньше — только от 36 м²");
+            AddNumField("Z06", "OverlapAbs", "перекрытие зон, м²", "Пересечение зон одной схемы больше — двойной счёт");
+            AddNumField("Z07", "FaceSearchMin", "зона поиска стен, мин. мм", "max(мин., k·толщина стены)");
+            AddNumField("Z07", "FaceSearchK", "зона поиска стен, k", "Множитель толщины стены");
+            AddNumField("Z07", "FaceTolMin", "допуск положения контура, мин. мм", "max(мин., k·толщина стены)");
+            AddNumField("Z07", "FaceTolK", "допуск положения контура, k", "Множитель толщины стены");
+            AddNumField("Z07", "WallBadErrPct", "доля стен «не там» для ошибки, %", "Доля длины наружных стен у контура в чужой позиции");
+            AddNumField("Z07", "WallBadWarnPct", "доля стен «не там» для предупр., %", "Ниже ошибки, но не меньше этого");
+            AddNumField("Z07", "PackGapMm", "зазор в пакете наружных стен, мм", "Параллельные стены с таким зазором считаются одной");
+            AddNumField("Z09", "UndergroundElevMm", "подземный уровень: отметка ниже, мм", "От нуля проекта; флаг «Подземный этаж» приоритетнее", -1e6, 1e9);
+            AddNumField("Z10", "OutlierPct", "выброс площади по уровням, %", "Отличие от медианы по уровням корпуса и схемы");
+            AddNumField("R02", "OutTol", "допуск выхода помещения за зону, мм", "Вершины дальше этого от зоны — помещение вне зоны");
+            AddNumField("R04", "MinRoomHeight", "мин. высота помещения, мм", "ROOM_HEIGHT (неограниченная высота); в свету не определяется");
+            AddNumField("R06", "MinRoomArea", "мин. площадь помещения, м²", "Меньше — предупреждение");
+            AddNumField("R06", "MaxRoomArea", "макс. площадь помещения, м²", "Больше — предупреждение");
+            AddNumField("X01", "ExtraTol", "допуск сравнения схем, доля", "0,02 = 2 %");
+            AddNumField("X01", "SppTotalMin", "СПП / общая: не меньше", "Меньше — ошибка: контуры перепутаны");
+            AddNumField("X01", "SppTotalMax", "СПП / общая: не больше", "Больше — предупреждение");
+            AddNumField("X02", "RoomsShareMin", "доля помещений в зоне, не меньше", "Меньше — часть помещений не создана или зона велика");
+            AddNumField("X02", "RoomsShareMax", "доля помещений в зоне, не больше", "Больше — зона меньше суммы помещений");
+            AddNumField("S01", "FlatTol", "допуск площади квартиры, м²", "Параметр квартиры и Σ помещений");
 
             // Fields whose name has no matching public field on AuditConfig are dropped here, so
             // later loops can call Fi.GetValue and Fi.SetValue without a null check.
@@ -426,7 +426,7 @@ namespace XmlAgrZones.Audit
         }
 
         /// <summary>Places W from the saved bounds w, or at the bottom right with the default size; the zones window uses it too.</summary>
-        internal static void Place0(Window W, double[] w, double minWidth, double minHeight, double defWidth, double defHeight)
+        internal static void Place(Window W, double[] w, double minWidth, double minHeight, double defWidth, double defHeight)
         {
             try
             {
@@ -744,7 +744,7 @@ namespace XmlAgrZones.Audit
             // yet; each fallback below runs only while that stays true.
             double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
             marker = null;
-            void e(double x, double y)
+            void add(double x, double y)
             {
                 minX = Math.Min(minX, x); maxX = Math.Max(maxX, x);
                 minY = Math.Min(minY, y); maxY = Math.Max(maxY, y);
@@ -752,13 +752,13 @@ namespace XmlAgrZones.Audit
             void box(List<Ring> ls)
             {
                 foreach (Ring r in ls ?? new List<Ring>())
-                    for (int k = 0; k + 1 < r.Xy.Length; k += 2) e(r.Xy[k], r.Xy[k + 1]);
+                    for (int k = 0; k + 1 < r.Xy.Length; k += 2) add(r.Xy[k], r.Xy[k + 1]);
             }
             if (it.HasPoint)
             {
                 // A point issue shows a fixed 5000 mm square centred on the point; the marker
                 // radius is 700 mm.
-                e(it.X - 2500, it.Y - 2500); e(it.X + 2500, it.Y + 2500);
+                add(it.X - 2500, it.Y - 2500); add(it.X + 2500, it.Y + 2500);
                 marker = chkMarker.IsChecked == true ? new[] { it.X, it.Y, 700 } : null;
             }
             else
@@ -768,7 +768,7 @@ namespace XmlAgrZones.Audit
                 {
                     box(rr.Loops);
                     // A placed room with no loops still gets a 6000 mm square around its centre.
-                    if (minX > maxX && rr.Placed) { e(rr.CenterX - 3000, rr.CenterY - 3000); e(rr.CenterX + 3000, rr.CenterY + 3000); }
+                    if (minX > maxX && rr.Placed) { add(rr.CenterX - 3000, rr.CenterY - 3000); add(rr.CenterX + 3000, rr.CenterY + 3000); }
                 }
                 if (minX > maxX)
                 {
