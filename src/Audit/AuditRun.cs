@@ -446,19 +446,19 @@ namespace XmlAgrZones.Audit
                 if (k == SchemeKind.Spp && z.Lv.IsFirstAboveGround)
                 {
                     double sum = holes.Sum(h => h.AreaMm2) / 1e6;
-                    RingGeo big = holes.OrderByDescending(h => h.AreaMm2).First();
+                    RingGeo largest = holes.OrderByDescending(h => h.AreaMm2).First();
                     Issue i = NewZ(z, "Z05", Sev.Info, "Отверстия в СПП 1-го надземного этажа",
                         "Отверстий: " + holes.Count + ", суммарно " + F(sum) + " м². Проёмы в перекрытии на " +
                         "1-м надземном этаже в СПП не вычитаются (методика ГлавАПУ) — убедитесь, что это не " +
                         "проёмы, которые нужно включить в контур.");
-                    i.Value = sum; SetHolePoint(i, big);
+                    i.Value = sum; SetHolePoint(i, largest);
                     Push(i);
                     continue;
                 }
                 List<RingGeo> small = holes.Where(h => h.AreaMm2 / 1e6 < cfg.SmallHole).ToList();
                 List<RingGeo> mid = holes.Where(h => h.AreaMm2 / 1e6 >= cfg.SmallHole &&
                     h.AreaMm2 / 1e6 < cfg.BigHole).ToList();
-                List<RingGeo> big2 = holes.Where(h => h.AreaMm2 / 1e6 >= cfg.BigHole).ToList();
+                List<RingGeo> big = holes.Where(h => h.AreaMm2 / 1e6 >= cfg.BigHole).ToList();
                 if (small.Count > 0)
                 {
                     double sum = small.Sum(h => h.AreaMm2) / 1e6;
@@ -482,14 +482,14 @@ namespace XmlAgrZones.Audit
                     SetHolePoint(i, mid.OrderByDescending(h => h.AreaMm2).First());
                     Push(i);
                 }
-                if (big2.Count > 0)
+                if (big.Count > 0)
                 {
-                    double sum = big2.Sum(h => h.AreaMm2) / 1e6;
+                    double sum = big.Sum(h => h.AreaMm2) / 1e6;
                     Issue i = NewZ(z, "Z05", Sev.Info, "Крупные отверстия в контуре зоны (≥ " + F(cfg.BigHole, 0) + " м²)",
-                        "Отверстий ≥ " + F(cfg.BigHole, 0) + " м²: " + big2.Count + ", суммарно " + F(sum) + " м². " +
+                        "Отверстий ≥ " + F(cfg.BigHole, 0) + " м²: " + big.Count + ", суммарно " + F(sum) + " м². " +
                         "Для решений ГЗК до 04.06.2025 вычитались только такие проёмы; по 1299-ПП вычитаются все.");
                     i.Value = sum;
-                    SetHolePoint(i, big2.OrderByDescending(h => h.AreaMm2).First());
+                    SetHolePoint(i, big.OrderByDescending(h => h.AreaMm2).First());
                     Push(i);
                 }
             }
@@ -668,7 +668,7 @@ namespace XmlAgrZones.Audit
                             }
                         }
                     }
-                    double elev = double.MinValue, depv = double.MaxValue;
+                    double outer = double.MinValue, inner = double.MaxValue;
                     bool lower = false;
                     foreach (KeyValuePair<WSeg, double> m in band)
                     {
@@ -676,15 +676,15 @@ namespace XmlAgrZones.Audit
                         // the band. Other members skip this probe, so a multi-layer wall is
                         // counted once.
                         if (m.Key.W.Id < w.Id) lower = true; // выборка по меньшему Id
-                        // elev and depv are the outermost and innermost faces of the whole band,
+                        // outer and inner are the outermost and innermost faces of the whole band,
                         // measured along the probed wall's exterior normal from its axis.
-                        if (m.Value + m.Key.W.ThicknessMm / 2.0 > elev) elev = m.Value + m.Key.W.ThicknessMm / 2.0;
-                        if (m.Value - m.Key.W.ThicknessMm / 2.0 < depv) depv = m.Value - m.Key.W.ThicknessMm / 2.0;
+                        if (m.Value + m.Key.W.ThicknessMm / 2.0 > outer) outer = m.Value + m.Key.W.ThicknessMm / 2.0;
+                        if (m.Value - m.Key.W.ThicknessMm / 2.0 < inner) inner = m.Value - m.Key.W.ThicknessMm / 2.0;
                     }
                     if (lower) continue;
                     info.S.Add(new WSamp { WallId = w.Id, X = x, Y = y, Nx = seg.Nx, Ny = seg.Ny,
-                        Out = elev, In = depv, Weight = step });
-                    tSum += elev - depv;
+                        Out = outer, In = inner, Weight = step });
+                    tSum += outer - inner;
                     if (x < info.MinX) info.MinX = x;
                     if (x > info.MaxX) info.MaxX = x;
                     if (y < info.MinY) info.MinY = y;
