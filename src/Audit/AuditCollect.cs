@@ -548,15 +548,15 @@ namespace XmlAgrZones.Audit
 
             // The dc fallback shift applies only when faces failed and the location line is not
             // already at mid-thickness.
-            bool neg = off == null && Math.Abs(dc) > 1e-9;
+            bool shiftDc = off == null && Math.Abs(dc) > 1e-9;
             // The measured mean thickness replaces the type width whenever faces were read.
             if (off != null) { st.Shifted++; width = offAvg; }   // фактическая толщина вместо типовой
-            else if (neg)
+            else if (shiftDc)
             {
                 // The fallback shift is kept only when both the location line and the exterior
                 // side are known; otherwise the axis stays as drawn and is counted in NoShift.
                 if (resolved && sgnOk) st.Shifted++;
-                else { st.NoShift++; neg = false; }
+                else { st.NoShift++; shiftDc = false; }
             }
 
             var pol = new double[cm.Count * 2];
@@ -564,7 +564,7 @@ namespace XmlAgrZones.Audit
             {
                 double x = cm[i][0], y = cm[i][1];
                 if (off != null) { x += off[3 * i]; y += off[3 * i + 1]; }   // пересчёт по граням
-                else if (neg)
+                else if (shiftDc)
                 {
                     double nx = -tn[i][1] * sgn, ny = tn[i][0] * sgn;
                     x += nx * dc; y += ny * dc;
@@ -674,15 +674,15 @@ namespace XmlAgrZones.Audit
 
             // зоны
             P("Сбор: зоны…", 10);
-            var soTmp = new SpatialElementBoundaryOptions();
+            var zoneOpt = new SpatialElementBoundaryOptions();
             var zones = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Areas)
                 .WhereElementIsNotElementType().OfType<Area>().ToList();
             // параметры зон и площадные параметры из конфига
-            var ztmp = new List<string>(ZoneParamNames);
-            ztmp.AddRange(cfg.AreaParamNames ?? new List<string>());
+            var zoneNames = new List<string>(ZoneParamNames);
+            zoneNames.AddRange(cfg.AreaParamNames ?? new List<string>());
             // Parameter getters are resolved from the first eight zones only, so names found only
             // on later zones are not read.
-            var zlk = new Lookup(zones.Take(8), ztmp);
+            var zlk = new Lookup(zones.Take(8), zoneNames);
             int zi = 0;
             foreach (Area a in zones)
             {
@@ -702,8 +702,8 @@ namespace XmlAgrZones.Audit
                 if (levels.TryGetValue(z.LevelId, out ALevel lv2)) { z.LevelName = lv2.Name; z.ElevMm = lv2.ElevMm; }
                 // Only placed zones with positive area get outlines; others keep their default
                 // Loops.
-                if (z.Placed && z.AreaM2 > 0) z.Loops = Loops(a, soTmp);
-                foreach (string n in ztmp)
+                if (z.Placed && z.AreaM2 > 0) z.Loops = Loops(a, zoneOpt);
+                foreach (string n in zoneNames)
                     if (zlk.Has(n) && !z.Params.ContainsKey(n)) z.Params[n] = Str(zlk.Get(a, n)) ?? "";
                 z.Corpus = First(n => zlk.Get(a, n), CorpusNames);
                 z.Section = First(n => zlk.Get(a, n), SectionNames);
@@ -733,20 +733,20 @@ namespace XmlAgrZones.Audit
                 }
                 rooms.Add(r);
             }
-            var rtmp = new List<string>();
-            rtmp.AddRange(CorpusNames);
-            rtmp.AddRange(SectionNames);
-            rtmp.AddRange(FlatNumNames);
-            rtmp.AddRange(TypeNames);
-            rtmp.AddRange(FlagNames);
-            rtmp.Add(FlatAreaName);
-            rtmp.Add(FlatAreaAltName);
-            rtmp.Add(CoefName);
-            rtmp.AddRange(cfg.AreaParamNames);
-            var lk = new Lookup(rooms.Take(8), rtmp);
+            var roomNames = new List<string>();
+            roomNames.AddRange(CorpusNames);
+            roomNames.AddRange(SectionNames);
+            roomNames.AddRange(FlatNumNames);
+            roomNames.AddRange(TypeNames);
+            roomNames.AddRange(FlagNames);
+            roomNames.Add(FlatAreaName);
+            roomNames.Add(FlatAreaAltName);
+            roomNames.Add(CoefName);
+            roomNames.AddRange(cfg.AreaParamNames);
+            var lk = new Lookup(rooms.Take(8), roomNames);
             // Room outlines follow the finish faces, while zone outlines use the default boundary
             // options.
-            var so = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish };
+            var roomOpt = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish };
             int ri = 0;
             foreach (Room r in rooms)
             {
@@ -764,8 +764,8 @@ namespace XmlAgrZones.Audit
                 try { ar.HeightMm = r.UnboundedHeight * Ft; } catch (Exception) { }
                 if (r.Location is LocationPoint lp) { ar.CenterX = lp.Point.X * Ft; ar.CenterY = lp.Point.Y * Ft; }   // точка размещения помещения
                 
-                if (ar.Placed && ar.AreaM2 > 0) ar.Loops = Loops(r, so);
-                foreach (string n in rtmp)
+                if (ar.Placed && ar.AreaM2 > 0) ar.Loops = Loops(r, roomOpt);
+                foreach (string n in roomNames)
                     if (lk.Has(n) && !ar.Params.ContainsKey(n)) ar.Params[n] = Str(lk.Get(r, n)) ?? "";
                 ar.Corpus = First(n => lk.Get(r, n), CorpusNames);
                 ar.Section = First(n => lk.Get(r, n), SectionNames);
@@ -798,10 +798,10 @@ namespace XmlAgrZones.Audit
             P("Сбор: наружные стены…", 78);
             var shells = new Dictionary<long, WallShell>();
             var wst = new WallStats();
-            int sum = 0;
+            int nWalls = 0;
             foreach (Wall w in new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>())
             {
-                ++sum;
+                ++nWalls;
                 if (NonPrimaryOption(w)) { nDesignSkip++; continue; }
                 if (stage != null && WallAbsent(w, stage, phaseOrder)) { nWallSkip++; continue; }
                 try
@@ -812,7 +812,7 @@ namespace XmlAgrZones.Audit
                 catch (Exception) { }
             }
             P("Сбор: готово", 90);
-            notes.Add("Стены: из " + sum + " в модели собрано наружных (функция типа «Наружная»): " +
+            notes.Add("Стены: из " + nWalls + " в модели собрано наружных (функция типа «Наружная»): " +
                 input.Walls.Count + ". Стены присоединённых связей (RevitLinkInstance) не учитываются.");
 
             if (nDesignSkip > 0) notes.Add("Пропущено элементов из неосновных вариантов конструкции (зоны, помещения, стены): " + nDesignSkip + ".");
