@@ -363,9 +363,9 @@ namespace XmlAgrZones.Audit
             }
             if (m == 3)
             {
-                int a = idx, b2 = next[idx], c = next[b2];
+                int a = idx, b = next[idx], c = next[b];
                 // The last triangle is kept only if it is counter-clockwise with non-zero area.
-                if (Cross3(xy, a, b2, c) > 1e-9) { o.Add(a); o.Add(b2); o.Add(c); }
+                if (Cross3(xy, a, b, c) > 1e-9) { o.Add(a); o.Add(b); o.Add(c); }
             }
             return o.ToArray();
         }
@@ -399,7 +399,6 @@ namespace XmlAgrZones.Audit
             // Boxes that only touch return zero, because they have no shared area.
             if (a.MaxX <= b.MinX || b.MaxX <= a.MinX || a.MaxY <= b.MinY || b.MaxY <= a.MinY) return 0;
             double signedSum = 0, best = 0;
-            var buf = new double[16];
             foreach (var ra in a.Rings)
             {
                 foreach (var rb in b.Rings)
@@ -425,7 +424,7 @@ namespace XmlAgrZones.Audit
                             double jMinY = Math.Min(rb.Xy[2 * tb[j] + 1], Math.Min(rb.Xy[2 * tb[j + 1] + 1], rb.Xy[2 * tb[j + 2] + 1]));
                             if (Math.Max(rb.Xy[2 * tb[j] + 1], Math.Max(rb.Xy[2 * tb[j + 1] + 1], rb.Xy[2 * tb[j + 2] + 1])) <= minY || jMinY >= maxY) continue;
                             double tx, ty;
-                            double t = TriTri(ra.Xy, ta[i], ta[i + 1], ta[i + 2], rb.Xy, tb[j], tb[j + 1], tb[j + 2], buf, out tx, out ty);
+                            double t = TriTri(ra.Xy, ta[i], ta[i + 1], ta[i + 2], rb.Xy, tb[j], tb[j + 1], tb[j + 2], out tx, out ty);
                             if (t <= 0) continue;
                             signedSum += sn * t;
                             // The centroid goes to the largest outer∩outer piece, so it lies
@@ -441,10 +440,10 @@ namespace XmlAgrZones.Audit
         }
 
         // Sutherland–Hodgman: clamp the subject to the clip triangle's interior half-planes, CCW-normalised.
-        static double TriTri(double[] A, int a0, int a1, int a2, double[] B, int b0, int b1, int b2, double[] buf, out double cx, out double cy)
+        static double TriTri(double[] A, int a0, int a1, int a2, double[] B, int b0, int b1, int b2, out double cx, out double cy)
         {
             cx = cy = 0;
-            var cur = new double[16]; var nxt2 = new double[16];
+            var cur = new double[16]; var next = new double[16];
             cur[0] = A[2 * a0]; cur[1] = A[2 * a0 + 1]; cur[2] = A[2 * a1]; cur[3] = A[2 * a1 + 1]; cur[4] = A[2 * a2]; cur[5] = A[2 * a2 + 1];
             int ln = 3;
             var bi = new int[] { b0, b1, b2 };
@@ -461,14 +460,14 @@ namespace XmlAgrZones.Audit
                     // Left of the edge counts as inside, which assumes B's triangle is
                     // counter-clockwise, as Triangulate produces.
                     bool pin = dp >= 0, qin = dq >= 0;
-                    if (pin && m < MaxSubVerts) { nxt2[2 * m] = px; nxt2[2 * m + 1] = py; m++; }
+                    if (pin && m < MaxSubVerts) { next[2 * m] = px; next[2 * m + 1] = py; m++; }
                     if (pin != qin)
                     {
                         double s = dp / (dp - dq);
-                        if (m < MaxSubVerts) { nxt2[2 * m] = px + s * (qx - px); nxt2[2 * m + 1] = py + s * (qy - py); m++; }
+                        if (m < MaxSubVerts) { next[2 * m] = px + s * (qx - px); next[2 * m + 1] = py + s * (qy - py); m++; }
                     }
                 }
-                var tmp = cur; cur = nxt2; nxt2 = tmp; ln = m;
+                var tmp = cur; cur = next; next = tmp; ln = m;
             }
             if (ln < 3) return 0;
             double sum = 0, sx = 0, sy = 0;
@@ -505,14 +504,14 @@ namespace XmlAgrZones.Audit
                 try
                 {
                     if (ui.IsClosed) return;
-                    var ui2 = app.ActiveUIDocument;
-                    if (ui2 == null || ui2.Document.IsFamilyDocument)
+                    var uidoc = app.ActiveUIDocument;
+                    if (uidoc == null || uidoc.Document.IsFamilyDocument)
                     {
                         ui.EndRun();
                         ui.Status("Откройте проект Revit и нажмите «Проверить».", -1);
                         return;
                     }
-                    doc = ui2.Document;
+                    doc = uidoc.Document;
                     ui.Status("Сбор данных модели…", 5);
                     // Pumps the UI so the status shows, because this code runs inside the Revit
                     // API context and blocks the window.
@@ -524,7 +523,7 @@ namespace XmlAgrZones.Audit
                         // which the catch below ignores.
                         if (ui.IsClosed) throw new OperationCanceledException();
                         ui.Status(s, p); ZonesWindow.DoEvents();
-                    }, ui2.ActiveView);
+                    }, uidoc.ActiveView);
                     ui.Analyze(inp, notes);
                 }
                 catch (OperationCanceledException) { /* closed */ }
@@ -563,14 +562,14 @@ namespace XmlAgrZones.Audit
                 {
                     if (ui.IsClosed) return;
                     if (d == null || !d.IsValidObject) { ui.Status("Документ закрыт или не активен.", -1); return; }
-                    var ui2 = app.ActiveUIDocument;
-                    if (ui2 == null || !ui2.Document.Equals(d))
+                    var uidoc = app.ActiveUIDocument;
+                    if (uidoc == null || !uidoc.Document.Equals(d))
                         { ui.Status("Документ закрыт или не активен: перейдите в проект «" + d.Title + "» — проверка делалась в нём.", -1); return; }
                     var found = new List<ElementId>();
                     // Ids deleted since the check are skipped, and the status reports how many
                     // were missing.
                     foreach (long id in ids) { var e = d.GetElement(Rvt.EId(id)); if (e != null) found.Add(Rvt.EId(id)); }
-                    ui2.Selection.SetElementIds(found);
+                    uidoc.Selection.SetElementIds(found);
                     ui.Status("Выделено в модели: " + found.Count + (found.Count < ids.Count ? " (остальных элементов уже нет в модели)" : "") + ".", -1);
                 }
                 catch (Exception ex) { ui.Status("Не удалось выделить: " + ex.Message, -1); }
