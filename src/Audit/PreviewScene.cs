@@ -150,14 +150,14 @@ namespace XmlAgrZones.Audit
             var lvl = (inp.Levels ?? new List<ALevel>()).FirstOrDefault(l => l.Id == levelId);
             string scheme = !string.IsNullOrEmpty(it.Scheme) ? it.Scheme : (culprit != null ? culprit.SchemeName : "");
             var rel = new HashSet<long>(it.Related ?? new List<long>());
-            bool room2 = (room != null || (it.IsRoom && culprit == null));
+            bool roomIssue = (room != null || (it.IsRoom && culprit == null));
             var lvlZones = levelId > 0 ? zones.Where(z => z.LevelId == levelId).ToList()
                 : (culprit != null ? new List<AZone> { culprit } : new List<AZone>());
             var lvlRooms = levelId > 0 ? rooms.Where(r => r.LevelId == levelId).ToList()
                 : (room != null ? new List<ARoom> { room } : new List<ARoom>());
 
             var targetIds = new HashSet<long>();
-            if (room2 && room != null)
+            if (roomIssue && room != null)
             {
                 var cand = new List<AZone>();
                 if (!string.IsNullOrEmpty(scheme)) cand = lvlZones.Where(z => z.SchemeName == scheme).ToList();
@@ -308,8 +308,8 @@ namespace XmlAgrZones.Audit
             else if (sc.FrameOnly) sc.Message = "Место не задано: рамка по зонам схемы и уровня.";
 
             // легенда — только то, что фактически отрисовано. Подпись culprit для помещения — «Помещение замечания»
-            string cLabel = room2 ? "Помещение замечания" : "Зона замечания";
-            void Legend1(PRole r, string text, bool line, bool ring)
+            string cLabel = roomIssue ? "Помещение замечания" : "Зона замечания";
+            void AddLegend(PRole r, string text, bool line, bool ring)
             {
                 // Only roles that were actually drawn get a legend row. Ring rows bypass this
                 // check.
@@ -319,18 +319,18 @@ namespace XmlAgrZones.Audit
                 // translucent fill would be barely visible in the legend.
                 sc.Legend.Add(new PLegend { C = f.A > 0 ? Color.FromRgb(s.R, s.G, s.B) : s, Text = text, IsLine = line, IsRing = ring, Dashed = d });
             }
-            Legend1(PRole.Culprit, cLabel, false, false);
+            AddLegend(PRole.Culprit, cLabel, false, false);
             // The row reads "second zone" only when some related Id is an existing zone. Otherwise
             // the related items are rooms or walls.
-            Legend1(PRole.Second, rel.Count > 0 && rel.Any(id => zones.Any(z => z.Id == id)) ? "Вторая зона" : "Связанные элементы", false, false);
-            Legend1(PRole.Target, "Зона, куда должно входить", false, false);
-            Legend1(PRole.Frame, "Зоны схемы и уровня", false, false);
-            Legend1(PRole.Same, "Соседние зоны схемы", false, false);
-            Legend1(PRole.Other, "Зоны других схем", false, false);
-            Legend1(PRole.Room, "Помещения уровня", false, false);
-            Legend1(PRole.Wall, "Наружные стены (ось)", true, false);
-            Legend1(PRole.WallRel, "Стены замечания", true, false);
-            Legend1(PRole.FrameRect, "Рамка места", false, false);
+            AddLegend(PRole.Second, rel.Count > 0 && rel.Any(id => zones.Any(z => z.Id == id)) ? "Вторая зона" : "Связанные элементы", false, false);
+            AddLegend(PRole.Target, "Зона, куда должно входить", false, false);
+            AddLegend(PRole.Frame, "Зоны схемы и уровня", false, false);
+            AddLegend(PRole.Same, "Соседние зоны схемы", false, false);
+            AddLegend(PRole.Other, "Зоны других схем", false, false);
+            AddLegend(PRole.Room, "Помещения уровня", false, false);
+            AddLegend(PRole.Wall, "Наружные стены (ось)", true, false);
+            AddLegend(PRole.WallRel, "Стены замечания", true, false);
+            AddLegend(PRole.FrameRect, "Рамка места", false, false);
             if (sc.HasPoint) sc.Legend.Add(new PLegend { C = MarkerColor, Text = "Место замечания", IsRing = true });
         }
     }
