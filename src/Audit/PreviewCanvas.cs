@@ -2,20 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Autodesk.Revit.UI;
-using XmlAgrZones.Audit;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfFontFamily = System.Windows.Media.FontFamily;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
 
 namespace XmlAgrZones.Audit
 {
     /// <summary>Preview surface: a parallel orthographic projection the user can pan and zoom, drawn
     /// with a <see cref="DrawingContext"/>, every item colour-coded, with an honest scale indicator.</summary>
-    public class PreviewCanvas : System.Windows.FrameworkElement
+    public class PreviewCanvas : FrameworkElement
     {
         PreviewScene scene = new PreviewScene();
         /// <summary>
@@ -28,17 +22,17 @@ namespace XmlAgrZones.Audit
         /// that refit uses the whole scene or only the focus.
         /// </summary>
         bool autoFit = true, atAll;
-        System.Windows.Point last;
+        Point last;
         bool drag;
-        public event System.Action ViewChanged;
-        static readonly System.Windows.Media.Brush Back = Freeze(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(20, 15, 8)));
-        static readonly System.Windows.Media.Brush LabelBack = Freeze(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 20, 15, 8)));
-        static readonly System.Windows.Media.Brush Light = Freeze(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 226, 204)));
-        static readonly System.Windows.Media.Typeface Face = new System.Windows.Media.Typeface("Segoe UI");
+        public event Action ViewChanged;
+        static readonly Brush Back = Freeze(new SolidColorBrush(Color.FromRgb(20, 15, 8)));
+        static readonly Brush LabelBack = Freeze(new SolidColorBrush(Color.FromArgb(200, 20, 15, 8)));
+        static readonly Brush Light = Freeze(new SolidColorBrush(Color.FromRgb(239, 226, 204)));
+        static readonly Typeface Face = new Typeface("Segoe UI");
 
         public PreviewCanvas()
         {
-            ClipToBounds = true; Focusable = false; Cursor = System.Windows.Input.Cursors.Hand;
+            ClipToBounds = true; Focusable = false; Cursor = Cursors.Hand;
         }
 
         public PreviewScene Scene { get { return scene; } }
@@ -70,10 +64,10 @@ namespace XmlAgrZones.Audit
             if (w < 8 || h < 8) { autoFit = true; scale = 0.05; return; }
             // Spans are clamped to 1 mm so a zero-width or single-point box does not divide by
             // zero.
-            double spanX = System.Math.Max(x1 - x0, 1), spanY = System.Math.Max(y1 - y0, 1);
+            double spanX = Math.Max(x1 - x0, 1), spanY = Math.Max(y1 - y0, 1);
             // The lower bound keeps the scale positive so later divisions by scale stay finite;
             // the upper one is ZoomBy's 5 px per mm, so a wheel notch never jumps far out.
-            scale = System.Math.Max(1e-5, System.Math.Min(5.0, System.Math.Min(w / spanX, h / spanY) * 0.96));
+            scale = Math.Max(1e-5, Math.Min(5.0, Math.Min(w / spanX, h / spanY) * 0.96));
         }
 
         public void FitFocus()
@@ -100,7 +94,7 @@ namespace XmlAgrZones.Audit
             if (h != null) h();
         }
 
-        protected override void OnRenderSizeChanged(System.Windows.SizeChangedInfo info)
+        protected override void OnRenderSizeChanged(SizeChangedInfo info)
         {
             base.OnRenderSizeChanged(info);
             // Refit only while the view is still automatic; once the user has panned or zoomed, a
@@ -117,7 +111,7 @@ namespace XmlAgrZones.Audit
             // sign flip.
             double mx = (sx - w / 2) / scale + cx, my = -(sy - h / 2) / scale + cy;
             // Zoom is clamped between 1e-5 and 5 px per mm.
-            scale = System.Math.Max(1e-5, System.Math.Min(5.0, scale * factor));
+            scale = Math.Max(1e-5, Math.Min(5.0, scale * factor));
             // Solve for the new centre so the same model point lands back under the cursor.
             cx = mx - (sx - w / 2) / scale; cy = my + (sy - h / 2) / scale;
             autoFit = false; Changed();
@@ -130,36 +124,36 @@ namespace XmlAgrZones.Audit
             cx -= dxPx / scale; cy += dyPx / scale; autoFit = false; Changed();
         }
 
-        protected override void OnMouseWheel(System.Windows.Input.MouseWheelEventArgs e)
+        protected override void OnMouseWheel(MouseWheelEventArgs e)
         {
             var p = e.GetPosition(this);
             // One wheel notch (delta 120) zooms by 1.2; the power keeps smooth-scrolling
             // fractional deltas consistent.
-            ZoomBy(System.Math.Pow(1.2, e.Delta / 120.0), p.X, p.Y);
+            ZoomBy(Math.Pow(1.2, e.Delta / 120.0), p.X, p.Y);
             e.Handled = true;
         }
 
-        protected override void OnMouseLeftButtonDown(System.Windows.Input.MouseButtonEventArgs e)
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             if (e.ClickCount == 2) { FitFocus(); e.Handled = true; return; }
             // Capturing the mouse keeps the drag going when the pointer leaves the canvas.
             drag = true; last = e.GetPosition(this); CaptureMouse(); e.Handled = true;
         }
 
-        protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)
+        protected override void OnMouseMove(MouseEventArgs e)
         {
             if (!drag) return;
             var p = e.GetPosition(this);
             PanBy(p.X - last.X, p.Y - last.Y); last = p;
         }
 
-        protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             if (drag) { drag = false; ReleaseMouseCapture(); }
         }
 
         // Capture lost mid-drag (e.g. the window is deactivated) ends the drag too.
-        protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+        protected override void OnLostMouseCapture(MouseEventArgs e)
         {
             base.OnLostMouseCapture(e); drag = false;
         }
@@ -175,8 +169,8 @@ namespace XmlAgrZones.Audit
                 if (double.IsNaN(per) || double.IsInfinity(per) || per <= 0) return "—";
                 // Round to two significant digits: for 75.6 mag is 1 and the text is "1:76"; for
                 // 1234 mag is 100 and the text is "1:1200".
-                double mag = System.Math.Pow(10, System.Math.Floor(System.Math.Log10(per)) - 1);
-                per = System.Math.Max(1, System.Math.Round(per / mag) * mag);
+                double mag = Math.Pow(10, Math.Floor(Math.Log10(per)) - 1);
+                per = Math.Max(1, Math.Round(per / mag) * mag);
                 return "1:" + per.ToString("0", CultureInfo.InvariantCulture);
             }
         }
@@ -185,11 +179,11 @@ namespace XmlAgrZones.Audit
         /// Builds the item's geometry once and caches it on the item, since it stays in model units
         /// and only the transform changes.
         /// </summary>
-        static System.Windows.Media.Geometry GeoOf(PItem p)
+        static Geometry GeoOf(PItem p)
         {
             if (p.Geo != null) return p.Geo;
             // EvenOdd makes inner rings draw as holes in the outer ring.
-            var sg = new System.Windows.Media.StreamGeometry { FillRule = System.Windows.Media.FillRule.EvenOdd };
+            var sg = new StreamGeometry { FillRule = FillRule.EvenOdd };
             using (var c = sg.Open())
             {
                 if (p.Rings != null)
@@ -197,17 +191,17 @@ namespace XmlAgrZones.Audit
                     {
                         // Rings are flat x,y pairs; each is filled and closed back to its first
                         // point.
-                        c.BeginFigure(new System.Windows.Point(ring[0], ring[1]), true, true);
-                        var pts = new List<System.Windows.Point>();
-                        for (int i = 2; i + 1 < ring.Length; i += 2) pts.Add(new System.Windows.Point(ring[i], ring[i + 1]));
+                        c.BeginFigure(new Point(ring[0], ring[1]), true, true);
+                        var pts = new List<Point>();
+                        for (int i = 2; i + 1 < ring.Length; i += 2) pts.Add(new Point(ring[i], ring[i + 1]));
                         c.PolyLineTo(pts, true, false);
                     }
                 if (p.Line != null && p.Line.Length >= 4)
                 {
                     // The polyline is open and unfilled, so a line item never closes into a shape.
-                    c.BeginFigure(new System.Windows.Point(p.Line[0], p.Line[1]), false, false);
-                    var pts = new List<System.Windows.Point>();
-                    for (int i = 2; i + 1 < p.Line.Length; i += 2) pts.Add(new System.Windows.Point(p.Line[i], p.Line[i + 1]));
+                    c.BeginFigure(new Point(p.Line[0], p.Line[1]), false, false);
+                    var pts = new List<Point>();
+                    for (int i = 2; i + 1 < p.Line.Length; i += 2) pts.Add(new Point(p.Line[i], p.Line[i + 1]));
                     c.PolyLineTo(pts, true, false);
                 }
             }
@@ -217,21 +211,21 @@ namespace XmlAgrZones.Audit
             return sg;
         }
 
-        static System.Windows.Media.Brush Freeze(System.Windows.Media.Brush b) { b.Freeze(); return b; }
+        static Brush Freeze(Brush b) { b.Freeze(); return b; }
 
-        System.Windows.Media.FormattedText Txt(string s, double size, System.Windows.Media.Brush b)
+        FormattedText Txt(string s, double size, Brush b)
         {
-            return new System.Windows.Media.FormattedText(s, CultureInfo.CurrentUICulture,
-                System.Windows.FlowDirection.LeftToRight, Face, size, b,
-                System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            return new FormattedText(s, CultureInfo.CurrentUICulture,
+                FlowDirection.LeftToRight, Face, size, b,
+                VisualTreeHelper.GetDpi(this).PixelsPerDip);
         }
 
-        void Label(System.Windows.Media.DrawingContext dc, string s, System.Windows.Rect box, bool always, double size, System.Windows.Media.Brush b, double w, double h)
+        void Label(DrawingContext dc, string s, Rect box, bool always, double size, Brush b, double w, double h)
         {
             var ft = Txt(s, size, b);
             // One line, 20 to 240 px wide, trimmed with an ellipsis so long names do not spill.
-            ft.MaxTextWidth = System.Math.Max(20, System.Math.Min(240, w)); ft.MaxLineCount = 1;
-            ft.Trimming = System.Windows.TextTrimming.CharacterEllipsis;
+            ft.MaxTextWidth = Math.Max(20, Math.Min(240, w)); ft.MaxLineCount = 1;
+            ft.Trimming = TextTrimming.CharacterEllipsis;
             // box holds the shape's screen centre in X and Y, not its top-left corner, plus its
             // screen size.
             double cx = box.X, cy = box.Y;
@@ -242,28 +236,28 @@ namespace XmlAgrZones.Audit
             else if (always) { x = cx - ft.Width / 2; y = cy - box.Height / 2 - ft.Height - 4; }
             else { x = cx - ft.Width / 2; y = cy - ft.Height / 2; }
             // Clamp into the canvas so labels of shapes at the edge stay readable.
-            x = System.Math.Max(2, System.Math.Min(w - ft.Width - 4, x));
-            y = System.Math.Max(2, System.Math.Min(h - ft.Height - 4, y));
-            dc.DrawRectangle(LabelBack, null, new System.Windows.Rect(x - 2, y - 1, ft.Width + 4, ft.Height + 2));
-            dc.DrawText(ft, new System.Windows.Point(x, y));
+            x = Math.Max(2, Math.Min(w - ft.Width - 4, x));
+            y = Math.Max(2, Math.Min(h - ft.Height - 4, y));
+            dc.DrawRectangle(LabelBack, null, new Rect(x - 2, y - 1, ft.Width + 4, ft.Height + 2));
+            dc.DrawText(ft, new Point(x, y));
         }
 
-        protected override void OnRender(System.Windows.Media.DrawingContext dc)
+        protected override void OnRender(DrawingContext dc)
         {
             double w = ActualWidth, h = ActualHeight;
-            dc.DrawRectangle(Back, null, new System.Windows.Rect(0, 0, w, h));
+            dc.DrawRectangle(Back, null, new Rect(0, 0, w, h));
             if (w < 8 || h < 8) return;
             try { Draw(dc, w, h); } catch (Exception) { /* a bad geometry must not kill the window */ }
         }
 
-        void Draw(System.Windows.Media.DrawingContext dc, double w, double h)
+        void Draw(DrawingContext dc, double w, double h)
         {
             if (scene.Items.Count == 0 && !scene.HasPoint)
             {
                 var msg = Txt(string.IsNullOrEmpty(scene.Message) ? "Выберите замечание в таблице." : scene.Message,
                     13, Light);
-                msg.MaxTextWidth = System.Math.Max(40, w - 40); msg.TextAlignment = System.Windows.TextAlignment.Center;
-                dc.DrawText(msg, new System.Windows.Point(20, System.Math.Max(10, h / 2 - msg.Height / 2)));
+                msg.MaxTextWidth = Math.Max(40, w - 40); msg.TextAlignment = TextAlignment.Center;
+                dc.DrawText(msg, new Point(20, Math.Max(10, h / 2 - msg.Height / 2)));
                 return;
             }
             // The model has Y up; the window has Y down.
@@ -271,28 +265,28 @@ namespace XmlAgrZones.Audit
             // Items whose boxes fall outside this visible model range are skipped.
             double mx0 = (0 - left) / scale, mx1 = (w - left) / scale; // visible model X range
             double my1 = (top - 0) / scale, my0 = (top - h) / scale;
-            var labels = new List<KeyValuePair<PItem, System.Windows.Rect>>();
+            var labels = new List<KeyValuePair<PItem, Rect>>();
             // Maps model to screen with Y flipped; stroke widths are therefore divided by scale to
             // stay constant in pixels.
-            dc.PushTransform(new System.Windows.Media.MatrixTransform(new System.Windows.Media.Matrix(scale, 0, 0, -scale, left, top)));
+            dc.PushTransform(new MatrixTransform(new Matrix(scale, 0, 0, -scale, left, top)));
             foreach (PItem p in scene.Items)
             {
                 // Items without a box are always drawn, since they cannot be culled.
                 if (p.HasBox && (p.X1 < mx0 || p.X0 > mx1 || p.Y1 < my0 || p.Y0 > my1)) continue; // off-screen
-                System.Windows.Media.Color fill, stroke; double sw; bool dash;
+                Color fill, stroke; double sw; bool dash;
                 PreviewScene.Style(p.Role, out fill, out stroke, out sw, out dash);
                 // Line items are never filled, as a brush would fill the area their open polyline
                 // encloses.
-                System.Windows.Media.Brush b = fill.A == 0 || p.Line != null ? null : new System.Windows.Media.SolidColorBrush(fill);
-                var pen = new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(stroke), sw / scale)
-                { LineJoin = System.Windows.Media.PenLineJoin.Round, StartLineCap = System.Windows.Media.PenLineCap.Round, EndLineCap = System.Windows.Media.PenLineCap.Round };
+                Brush b = fill.A == 0 || p.Line != null ? null : new SolidColorBrush(fill);
+                var pen = new Pen(new SolidColorBrush(stroke), sw / scale)
+                { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
                 // Dash lengths are multiples of the pen width, so the dash pattern scales with the
                 // stroke.
-                if (dash) pen.DashStyle = new System.Windows.Media.DashStyle(new double[] { 4, 3 }, 0);
+                if (dash) pen.DashStyle = new DashStyle(new double[] { 4, 3 }, 0);
                 dc.DrawGeometry(b, pen, GeoOf(p));
                 if (p.Rings != null && p.Label.Length > 0 && p.HasBox) // label box: screen centre of the shape and its screen size
-                    labels.Add(new System.Collections.Generic.KeyValuePair<PItem, System.Windows.Rect>(p,
-                        new System.Windows.Rect((p.X0 + p.X1) / 2 * scale + left, (top - (p.Y0 + p.Y1) / 2 * scale), (p.X1 - p.X0) * scale, (p.Y1 - p.Y0) * scale)));
+                    labels.Add(new KeyValuePair<PItem, Rect>(p,
+                        new Rect((p.X0 + p.X1) / 2 * scale + left, (top - (p.Y0 + p.Y1) / 2 * scale), (p.X1 - p.X0) * scale, (p.Y1 - p.Y0) * scale)));
             }
             dc.Pop();
             // Labels and the point marker last, in screen space (constant size).
@@ -312,14 +306,14 @@ namespace XmlAgrZones.Audit
                 double px = scene.Px * scale + left, py = top - scene.Py * scale;
                 // The marker ring is at least 14 px, or 700 mm in model size once zoomed in far
                 // enough.
-                double r = System.Math.Max(14, 700 * scale);
-                var col = new System.Windows.Media.SolidColorBrush(PreviewScene.MarkerColor);
+                double r = Math.Max(14, 700 * scale);
+                var col = new SolidColorBrush(PreviewScene.MarkerColor);
                 // A wide white ring under the coloured one keeps the marker visible over any fill.
-                dc.DrawEllipse(null, new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(230, 255, 255, 255)), 6), new System.Windows.Point(px, py), r, r);
-                dc.DrawEllipse(null, new System.Windows.Media.Pen(col, 3.5), new System.Windows.Point(px, py), r, r);
-                var t = new System.Windows.Media.Pen(col, 2.5);
-                foreach (var d in new[] { new System.Windows.Point(1, 0), new System.Windows.Point(-1, 0), new System.Windows.Point(0, 1), new System.Windows.Point(0, -1) })
-                    dc.DrawLine(t, new System.Windows.Point(px + d.X * (r + 3), py + d.Y * (r + 3)), new System.Windows.Point(px + d.X * (r + 11), py + d.Y * (r + 11)));
+                dc.DrawEllipse(null, new Pen(new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)), 6), new Point(px, py), r, r);
+                dc.DrawEllipse(null, new Pen(col, 3.5), new Point(px, py), r, r);
+                var t = new Pen(col, 2.5);
+                foreach (var d in new[] { new Point(1, 0), new Point(-1, 0), new Point(0, 1), new Point(0, -1) })
+                    dc.DrawLine(t, new Point(px + d.X * (r + 3), py + d.Y * (r + 3)), new Point(px + d.X * (r + 11), py + d.Y * (r + 11)));
             }
             // Bottom-left honesty bar: a round metric scale of known length in mm and px.
             double[] nice = { 100, 200, 500, 1000, 2000, 5000, 10000, 20000, 50000, 100000, 200000 };
@@ -330,23 +324,23 @@ namespace XmlAgrZones.Audit
             if (mmLen > 0 && mmLen * scale < w - 30)
             {
                 double bx = 14, by = h - 16, len = mmLen * scale;
-                var pen = new System.Windows.Media.Pen(Light, 2);
-                dc.DrawRectangle(LabelBack, null, new System.Windows.Rect(bx - 6, by - 22, len + 12 + 44, 34));
-                dc.DrawLine(pen, new System.Windows.Point(bx, by), new System.Windows.Point(bx + len, by));
-                dc.DrawLine(pen, new System.Windows.Point(bx, by - 4), new System.Windows.Point(bx, by + 4));
-                dc.DrawLine(pen, new System.Windows.Point(bx + len, by - 4), new System.Windows.Point(bx + len, by + 4));
+                var pen = new Pen(Light, 2);
+                dc.DrawRectangle(LabelBack, null, new Rect(bx - 6, by - 22, len + 12 + 44, 34));
+                dc.DrawLine(pen, new Point(bx, by), new Point(bx + len, by));
+                dc.DrawLine(pen, new Point(bx, by - 4), new Point(bx, by + 4));
+                dc.DrawLine(pen, new Point(bx + len, by - 4), new Point(bx + len, by + 4));
                 // A value of 1000 mm or more is shown in metres, e.g. 2000 becomes "2 м".
                 string txt = mmLen >= 1000 ? (mmLen / 1000).ToString("0.##", CultureInfo.InvariantCulture) + " м"
                     : mmLen.ToString("0", CultureInfo.InvariantCulture) + " мм";
                 var ft = Txt(txt, 11, Light);
-                dc.DrawText(ft, new System.Windows.Point(bx, by - 20));
+                dc.DrawText(ft, new Point(bx, by - 20));
             }
             // Overlay note.
             if (!string.IsNullOrEmpty(scene.Message) && scene.Items.Count > 0)
             {
-                var ft = Txt(scene.Message, 11, Light); ft.MaxTextWidth = System.Math.Max(40, w - 20); ft.MaxLineCount = 2;
-                dc.DrawRectangle(LabelBack, null, new System.Windows.Rect(4, 4, ft.Width + 8, ft.Height + 4));
-                dc.DrawText(ft, new System.Windows.Point(8, 6));
+                var ft = Txt(scene.Message, 11, Light); ft.MaxTextWidth = Math.Max(40, w - 20); ft.MaxLineCount = 2;
+                dc.DrawRectangle(LabelBack, null, new Rect(4, 4, ft.Width + 8, ft.Height + 4));
+                dc.DrawText(ft, new Point(8, 6));
             }
         }
     }
