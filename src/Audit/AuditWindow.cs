@@ -514,7 +514,7 @@ namespace XmlAgrZones.Audit
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
                 var lbl = new TextBlock { Text = nm, TextTrimming = TextTrimming.CharacterEllipsis,
                     VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), ToolTip = nm };
-                var cb = new ComboBox { Padding = new Thickness(8, 3, 8, 3), Foreground = System.Windows.Media.Brushes.Black,
+                var cb = new ComboBox { Padding = new Thickness(8, 3, 8, 3), Foreground = Brushes.Black,
                     ToolTip = "Вид схемы: по нему выбираются проверки. «Авто» — по названию схемы" };
                 cb.Items.Add("Авто: " + KindName(AuditCore.Classify(nm)));
                 foreach (SchemeKind k in Kinds) cb.Items.Add(KindName(k));
@@ -697,10 +697,10 @@ namespace XmlAgrZones.Audit
                 if (d is DataGridRow) return true;
                 // A double click on a column header is a sort click, not a request to go to the
                 // element.
-                if (d is System.Windows.Controls.Primitives.DataGridColumnHeader) return false;
+                if (d is DataGridColumnHeader) return false;
                 // Content elements such as Run are not Visuals, so the walk switches to the
                 // logical parent for them; VisualTreeHelper.GetParent would throw on them.
-                d = d is System.Windows.Media.Visual || d is System.Windows.Media.Media3D.Visual3D
+                d = d is Visual || d is System.Windows.Media.Media3D.Visual3D
                     ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
             }
             return false;
